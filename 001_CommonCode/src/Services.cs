@@ -1,0 +1,182 @@
+using System;
+using CommonCode.POS_PC;
+
+namespace CommonCode
+{
+
+    /// <summary>
+    /// Connection settings are read once, at construction. Every operation builds a new Transaction
+    /// from that same snapshot, so registry changes only reach a new Services instance.
+    /// </summary>
+    public class Services
+    {
+
+        private Transaction.Connection _ConnectionInfo;
+
+        public Services() {
+            this._ConnectionInfo = this.Get_Connection_Info();
+        }
+
+        public Transaction.Connection Get_Connection_Info()
+        {
+            // append true keeps the existing log; false would overwrite it on every call. This
+            // line is outside the try, so its exceptions propagate.
+            SimpleLogger logh = new SimpleLogger(true);
+            Registery regisH = new Registery();
+            Transaction.Connection ConnectionInfo = new Transaction.Connection();
+            // Any failure, such as a non-numeric port or timeout, returns what was filled so far
+            // instead of throwing.
+            try
+            {
+                ConnectionInfo.CommunicationType = regisH.Get_CommunicationType();
+                // Any type other than "SERIAL" or "TCP/IP" leaves only CommunicationType set.
+                if (ConnectionInfo.CommunicationType == "SERIAL")
+                {
+                    ConnectionInfo.PC_PORT_Name = regisH.Get_PC_PORT_Name();
+                    ConnectionInfo.PC_PORT_BaudRate = regisH.Get_PC_PORT_BaudRate();
+                    ConnectionInfo.PC_PORT_ReadTimeout = regisH.Get_PC_PORT_ReadTimeout();
+
+                    logh.Info( String.Format("Connection_Info -> CommunicationType = {0} ,PC_PORT_Name = {1} ",ConnectionInfo.CommunicationType,ConnectionInfo.PC_PORT_Name));
+                }
+                else if (ConnectionInfo.CommunicationType == "TCP/IP")
+                {
+                    ConnectionInfo.POS_IP = regisH.Get_POS_IP();
+                    ConnectionInfo.POS_PORTtcp = regisH.Get_POS_TCP_PORT();
+                    ConnectionInfo.PC_PORT_ReadTimeout = regisH.Get_PC_PORT_ReadTimeout();
+
+                    logh.Info(String.Format("Connection_Info -> CommunicationType = {0} ,POS_IP = {1} , POS_PORT ={2} ", ConnectionInfo.CommunicationType, ConnectionInfo.POS_IP, ConnectionInfo.POS_PORTtcp));
+                }
+            }
+
+            catch
+            {
+                return ConnectionInfo;
+            }
+            return ConnectionInfo;
+        }
+        
+
+        public Result Sale(
+            string PcID,
+            string Amount,
+            string PayerId,
+            string MerchantMsg,
+            string MerchantadditionalData
+        )
+        {
+            Transaction tranH = new Transaction (this._ConnectionInfo);
+            Result result = new Result ();
+
+            result = tranH.Debits_Goods_And_Service(PcID, Amount, PayerId, MerchantMsg, MerchantadditionalData);
+
+            return result;
+
+
+        }
+
+        public Result Bill_Payment(
+            string PcID,
+            string BillID,
+            string PayID,
+            string MerchantMsg,
+            string MerchantadditionalData
+        )
+        {
+            Transaction tranH = new Transaction (this._ConnectionInfo);
+            Result result = new Result ();
+
+            result = tranH.Bill_Payment_Service(PcID, BillID, PayID, MerchantMsg, MerchantadditionalData);
+
+            return result;
+
+
+        }
+
+        public Result Payment(
+            string PcID, 
+            string Amount, 
+            string PayerID, 
+            string AccountID, 
+            string MerchantMsg,
+            string MerchantadditionalData
+        )
+        {
+            Transaction tranH = new Transaction(this._ConnectionInfo);
+            Result result = new Result();
+
+            // Additional data goes before the message here, the reverse of the Sale call. Keep
+            // this in step with Transaction.Payment's parameter order.
+            result = tranH.Payment(PcID, Amount, PayerID, AccountID , MerchantadditionalData , MerchantMsg);
+
+            return result;
+
+        }
+
+        public Result MultiPayment(
+            string PcID, 
+            string TotalAmount, 
+            Transaction.MultiPaymentReqDataSet[] RequestList, 
+            byte PrintDetail,
+            string MerchantMsg,
+            string MerchantadditionalData
+        )
+        {
+            Transaction tranH = new Transaction(this._ConnectionInfo);
+            Result result = new Result();
+
+            // As in Payment, additional data is passed ahead of the message.
+            result = tranH.MultiPayment(PcID, TotalAmount, RequestList, PrintDetail, MerchantadditionalData , MerchantMsg);
+
+            return result;          
+        }
+
+        public Result RalnotiaResellerCharge(
+            string PcID, 
+            string CardType, 
+            string Amount,
+            string PayerID, 
+            string AccountID, 
+            string merchantMsg,
+            string merchantadditionalData
+        )
+        {
+            Transaction tranH = new Transaction(this._ConnectionInfo);
+            Result result = new Result();
+
+            result = tranH.RalnotiaResellerCharge(PcID,CardType,Amount,PayerID,AccountID,merchantMsg, merchantadditionalData);
+
+            return result;
+        }
+
+        public Result RalnotiaCitizenCharge(
+            string PcID,
+            string Amount,
+            string PayerID, 
+            string merchantMsg,
+            string merchantadditionalData
+        )
+        {
+            Transaction tranH = new Transaction(this._ConnectionInfo);
+            Result result = new Result();
+
+            result = tranH.RalnotiaCitizenCharge(PcID,Amount, PayerID,merchantMsg, merchantadditionalData);
+
+            return result;
+        }
+
+        public Result PrintQRCode(
+            string PcID, 
+            string qrCode,
+            string merchantMsg,
+            string merchantadditionalData
+        )
+        {
+            Transaction tranH = new Transaction(this._ConnectionInfo);
+            Result result = new Result();
+
+            result = tranH.PrintQRCode(PcID, qrCode,merchantMsg, merchantadditionalData);
+
+            return result;
+        }
+    }
+}
