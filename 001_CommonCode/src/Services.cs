@@ -10,6 +10,18 @@ namespace CommonCode
     /// </summary>
     public class Services
     {
+        /// <summary>The number a client sends as ServiceCode.</summary>
+        public enum eServiceCode
+        {
+            SALE = 1,
+            PAYMENT,
+            MULTIPAYMENT,
+            BILL_PAYMENT,
+            RALNOTIA_RESELLER_CHARGE,
+            RALNOTIA_RESELLER_CHARGE_EVC,
+            RALNOTIA_CITIZEN_CHARGE,
+            PRINT_QRCODE
+        }
 
         private Transaction.Connection _ConnectionInfo;
 

@@ -5,6 +5,7 @@ using System.ServiceModel;
 using System.ServiceProcess;
 using CommonCode;
 using Newtonsoft.Json;
+using POS_PC = CommonCode.POS_PC;
 
 public static class Utility
 {
@@ -43,7 +44,7 @@ public static class Utility
     } 
 
 
-    private static CommonCode.POS_PC.Result CallService(WCFServiceLibrary.SyrinorService parameter , short whichService )
+    internal static CommonCode.POS_PC.Result CallService(WCFServiceLibrary.SyrinorService parameter , short whichService )
 	{
 
             CommonCode.SimpleLogger logger= new CommonCode.SimpleLogger(true);
@@ -134,8 +135,8 @@ public static class Utility
 	                                             Convert.ToString(parameter.Amount).Trim(),
 	                                             Convert.ToString(parameter.PayerId).Trim(),
 	                                             Convert.ToString(parameter.AccountID).Trim(),
-	                                             parameter.MerchantadditionalData,
-	                                             parameter.MerchantMsg);
+	                                             parameter.MerchantMsg,
+	                                             parameter.MerchantadditionalData);
 	                   }
 	                catch(Exception Excep)
 	                {
@@ -159,6 +160,7 @@ public static class Utility
                         if (i >= ReqDataSet.Length)
                         {
                             logger.Error(string.Format("RequestList has more than {0} entries", ReqDataSet.Length));
+                            objres.ReturnCode = (int)POS_PC.Result.return_codes.ERR_PC_INVALID_INPUT_MULTI_PAYMENT_REQUEST_LIST;
                             return objres;
                         }
 
@@ -193,8 +195,8 @@ public static class Utility
 	                                                     Convert.ToString(parameter.TotalAmount).Trim(),
 	                                                     ReqDataSet,
                                                          PrintDetail ,
-	                                                     parameter.MerchantadditionalData ,
-	                                                     parameter.MerchantMsg);
+	                                                     parameter.MerchantMsg ,
+	                                                     parameter.MerchantadditionalData);
 
 	                   }
 	                catch(Exception Excep)
