@@ -143,13 +143,14 @@ namespace CommonCode.POS_PC
 		/// <summary>The fields of one request, and the first input error found while adding them.</summary>
 		private class Request
 		{
-			public readonly string ProcessCode;
+			public readonly string ProcessCode, PcID;
 			public readonly List<KeyValuePair<string, string>> Fields = new List<KeyValuePair<string, string>>();
 			public int Error;
 
 			public Request(string processCode, string PcID)
 			{
 				ProcessCode = processCode;
+				this.PcID = PcID;
 				if (processCode != null)
 					Add(PROCESS_CODE, processCode).Add(PC_ID, PcID);
 			}
@@ -220,7 +221,7 @@ namespace CommonCode.POS_PC
 		private Result Exchange(Request request)
 		{
 			Result result = new Result();
-			result.PcID = request.Fields[1].Value;
+			result.PcID = request.PcID;
 			byte[] reply = null;
 			int code = request.Error != 0 ? request.Error : CheckConnection();
 			if (code == 0)
