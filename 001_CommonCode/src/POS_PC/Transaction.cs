@@ -65,8 +65,7 @@ namespace CommonCode.POS_PC
 		public Result Debits_Goods_And_Service(string PcID, string Amount, string PayerId, string MerchantMsg, string MerchantadditionalData)
 		{
 			return Exchange(new Request("01", PcID)
-				.Number(AMOUNT, Amount, true, MaxAmountDigits, Result.return_codes.ERR_PC_INVALID_AMOUNT)
-				.Number(PAYER_ID, PayerId, false, MaxIdDigits, Result.return_codes.ERR_PC_INVALID_INPUT_PAYERID)
+				.AmountAndPayer(Amount, PayerId)
 				.Merchant(MerchantMsg, MerchantadditionalData));
 		}
 
@@ -81,8 +80,7 @@ namespace CommonCode.POS_PC
 		public Result Payment(string PcID, string Amount, string PayerID, string AccountID, string MerchantadditionalData, string MerchantMsg)
 		{
 			return Exchange(new Request("03", PcID)
-				.Number(AMOUNT, Amount, true, MaxAmountDigits, Result.return_codes.ERR_PC_INVALID_AMOUNT)
-				.Number(PAYER_ID, PayerID, false, MaxIdDigits, Result.return_codes.ERR_PC_INVALID_INPUT_PAYERID)
+				.AmountAndPayer(Amount, PayerID)
 				.Number(ACCOUNT_ID, AccountID, true, MaxIdDigits, Result.return_codes.ERR_PC_INVALID_INPUT_ACCOUNTID)
 				.Merchant(MerchantMsg, MerchantadditionalData));
 		}
@@ -119,8 +117,7 @@ namespace CommonCode.POS_PC
 		{
 			return Exchange(new Request("05", PcID)
 				.Add(CARD_TYPE, CardType)
-				.Number(AMOUNT, Amount, true, MaxAmountDigits, Result.return_codes.ERR_PC_INVALID_AMOUNT)
-				.Number(PAYER_ID, PayerID, false, MaxIdDigits, Result.return_codes.ERR_PC_INVALID_INPUT_PAYERID)
+				.AmountAndPayer(Amount, PayerID)
 				.Number(ACCOUNT_ID, AccountID, false, MaxIdDigits, Result.return_codes.ERR_PC_INVALID_INPUT_ACCOUNTID)
 				.Merchant(merchantMsg, merchantadditionalData));
 		}
@@ -128,8 +125,7 @@ namespace CommonCode.POS_PC
 		public Result RalnotiaCitizenCharge(string PcID, string Amount, string PayerID, string merchantMsg, string merchantadditionalData)
 		{
 			return Exchange(new Request("06", PcID)
-				.Number(AMOUNT, Amount, true, MaxAmountDigits, Result.return_codes.ERR_PC_INVALID_AMOUNT)
-				.Number(PAYER_ID, PayerID, false, MaxIdDigits, Result.return_codes.ERR_PC_INVALID_INPUT_PAYERID)
+				.AmountAndPayer(Amount, PayerID)
 				.Merchant(merchantMsg, merchantadditionalData));
 		}
 
@@ -172,6 +168,12 @@ namespace CommonCode.POS_PC
 				if (!IsNumber(value, required, maxDigits))
 					Fail(code);
 				return Add(tag, value);
+			}
+
+			public Request AmountAndPayer(string amount, string payerID)
+			{
+				return Number(AMOUNT, amount, true, MaxAmountDigits, Result.return_codes.ERR_PC_INVALID_AMOUNT)
+					.Number(PAYER_ID, payerID, false, MaxIdDigits, Result.return_codes.ERR_PC_INVALID_INPUT_PAYERID);
 			}
 
 			public Request Merchant(string message, string additionalData)
@@ -344,8 +346,8 @@ namespace CommonCode.POS_PC
 			catch (Exception e)
 			{
 				_Logger.Error(string.Format("Receive : {0} ", e.Message));
-				bool timedOut = e is TimeoutException || (e.InnerException as SocketException)?.SocketErrorCode == SocketError.TimedOut
-					|| (e.InnerException as SocketException)?.SocketErrorCode == SocketError.WouldBlock;
+				SocketError? socketError = (e.InnerException as SocketException)?.SocketErrorCode;
+				bool timedOut = e is TimeoutException || socketError == SocketError.TimedOut || socketError == SocketError.WouldBlock;
 				return (int)(timedOut ? Result.return_codes.ERR_PC_PORT_TIMEOUT_FOR_REC : failure);
 			}
 		}
