@@ -12,8 +12,9 @@ registry=$(mktemp -d)
 mkdir -p "$registry/LocalMachine/software"
 set +e
 MONO_REGISTRY_PATH=$registry LD_PRELOAD=$PWD/stubs/libptyserial.so \
-  mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe Tests/bin/Debug/net48/Tests.dll | tee test.log
-status=${PIPESTATUS[0]}
+  mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe Tests/bin/Debug/net48/Tests.dll > test.log 2>&1
+status=$?
+cat test.log
 set -e
 total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' test.log | tail -1)
 read -r all errors failed skipped <<<"${total:-0 1 0 0}"

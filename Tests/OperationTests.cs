@@ -30,11 +30,19 @@ public class OperationTests
     }
 
     [Fact]
-    public void StartWritesTheDefaultsAndTheListenerAnswersWhatItCannotRunWithZero()
+    public void StartWritesTheDefaultsAndTheListenerOutlivesAResetAndAnswersWhatItCannotRunWithZero()
     {
         RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\POSPC_SYRINOR");
         Assert.Equal(9600, key.GetValue("PC_PORT_BaudRate"));
         Assert.Equal(ServiceFixture.ListenerPort, key.OpenSubKey("WSERVICE").GetValue("PORT"));
+        using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+        {
+            client.Connect("127.0.0.1", ServiceFixture.ListenerPort);
+            client.Send(Encoding.ASCII.GetBytes("{\"ServiceCode\":"));
+            Thread.Sleep(200);
+            client.LingerState = new LingerOption(true, 0);
+        }
+        Thread.Sleep(200);
         Assert.Equal(0, ServiceFixture.Send("{\"ServiceCode\":\"99\",\"Amount\":\"1000\"}").ReturnCode);
         Assert.Equal(0, ServiceFixture.Send("no json here }").ReturnCode);
     }
@@ -68,13 +76,17 @@ public class OperationTests
     }
 
     [Fact]
-    public void MultiPayment()
+    public void MultiPaymentAlsoWhenItComesSplitAfterAnInnerBrace()
     {
         Result result = Approved("{\"ServiceCode\":\"3\",\"TotalAmount\":\"3500\",\"PrintDetail\":\"1\",\"MerchantMsg\":\"multi\",\"MerchantadditionalData\":\"x\","
             + "\"RequestList\":[{\"AccountID\":\"111\",\"Amount\":\"1000\"},{\"AccountID\":\"222\",\"Amount\":\"2500\",\"PayerID\":\"9\"}]}");
         Assert.Equal("3500", result.TotalAmount);
         Assert.Equal("1", PosTerminal.LastRequest["13"]);
         Assert.Equal("multi", PosTerminal.LastRequest["08"]);
+        result = ServiceFixture.Send("{\"ServiceCode\":\"3\",\"TotalAmount\":\"3500\",\"RequestList\":[{\"AccountID\":\"111\",\"Amount\":\"1000\"}",
+            ",{\"AccountID\":\"222\",\"Amount\":\"2500\"}]}");
+        Assert.Equal((int)Result.return_codes.RET_OK, result.ReturnCode);
+        Assert.Equal("3500", result.TotalAmount);
     }
 
     [Theory]

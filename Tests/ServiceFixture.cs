@@ -26,6 +26,7 @@ public class ServiceFixture : IDisposable
     public const int ListenerPort = 17124, WebPort = 17128, TerminalPort = 17130;
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "pospc-tests-" + Guid.NewGuid().ToString("N"));
     public readonly Registery Settings = new Registery();
+    public readonly TestService Service = new TestService();
     readonly Process socat;
 
     public ServiceFixture()
@@ -37,7 +38,13 @@ public class ServiceFixture : IDisposable
         UseTcp();
         PosTerminal.Start(new[] { "--tcp", TerminalPort.ToString(), "--balance", "500000" });
         socat = Process.Start("socat", string.Format("pty,link={0}/pc,raw,echo=0 pty,link={0}/pos,raw,echo=0", Folder));
-        new TestService().RunOnStart();
+        Start();
+    }
+
+    /// <summary>Starts the service and waits until the listener and the serial pair are there.</summary>
+    public void Start()
+    {
+        Service.RunOnStart();
         for (int i = 0; i < 100 && !(File.Exists(Folder + "/pos") && Answers(ListenerPort)); i++)
             Thread.Sleep(100);
     }
@@ -59,14 +66,18 @@ public class ServiceFixture : IDisposable
         catch (SocketException) { return false; }
     }
 
-    /// <summary>A request to the socket listener, as a client sends it.</summary>
-    public static Result Send(string json)
+    /// <summary>A request to the socket listener, as a client sends it: in parts, a pause between them.</summary>
+    public static Result Send(params string[] parts)
     {
         using (TcpClient client = new TcpClient("127.0.0.1", ListenerPort))
         using (NetworkStream stream = client.GetStream())
         {
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(json);
-            stream.Write(bytes, 0, bytes.Length);
+            foreach (string part in parts)
+            {
+                byte[] bytes = System.Text.Encoding.ASCII.GetBytes(part);
+                stream.Write(bytes, 0, bytes.Length);
+                Thread.Sleep(parts.Length > 1 ? 300 : 0);
+            }
             return JsonConvert.DeserializeObject<Result>(new StreamReader(stream).ReadToEnd());
         }
     }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using CommonCode.POS_PC;
 using Newtonsoft.Json;
@@ -40,7 +41,7 @@ public class WebServiceTests
     }
 
     [Fact]
-    public void WebModeAnswersPostAndPreflightWithCorsAndTheStopClosesItAndMovesTheLog()
+    public void WebModeAnswersPostAndPreflightWithCorsAndTheStopClosesItOrTheListenerAndMovesTheLog()
     {
         service.Settings.Set_RunningService(1);
         TestService web = new TestService();
@@ -65,5 +66,10 @@ public class WebServiceTests
         Assert.Throws<WebException>(() => Call("POST", "{}"));
         Assert.False(File.Exists(service.Folder + "/log/POSPC.LOG"));
         Assert.NotEmpty(Directory.GetFiles(service.Folder + "/log", "POSPC_???????? ??????.LOG"));
+        service.Settings.Set_RunningService(0);
+        service.Service.RunOnStop();
+        Assert.Throws<SocketException>(() => ServiceFixture.Send("{}"));
+        service.Start();
+        Assert.Equal(0, ServiceFixture.Send("{}").ReturnCode);
     }
 }

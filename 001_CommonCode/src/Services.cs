@@ -36,8 +36,8 @@ namespace CommonCode
             SimpleLogger logh = new SimpleLogger(true);
             Registery regisH = new Registery();
             Transaction.Connection ConnectionInfo = new Transaction.Connection();
-            // Any failure, such as a non-numeric port or timeout, returns what was filled so far
-            // instead of throwing.
+            // Any failure, such as a non-numeric port or timeout, is logged and returns what was
+            // filled so far instead of throwing.
             try
             {
                 ConnectionInfo.CommunicationType = regisH.Get_CommunicationType();
@@ -60,8 +60,9 @@ namespace CommonCode
                 }
             }
 
-            catch
+            catch (Exception e)
             {
+                logh.Error(String.Format("Connection_Info -> {0} ", e.Message));
                 return ConnectionInfo;
             }
             return ConnectionInfo;

@@ -39,12 +39,12 @@ namespace CommonCode
 
             Registery regis = new Registery();
 
+            // Set whatever ISLog is, so a logger built while it was off writes once it is 1.
+            // The path must end in a separator, which Set_LogPathName ensures.
+            Filename = regis.Get_LogPathName() +"POSPC.LOG";
+
             if (regis.Get_ISLOG() == 1)
             {
-
-                // Filename is only set here, so it stays null when ISLog was not 1 at
-                // construction. The path must end in a separator, which Set_LogPathName ensures.
-                Filename = regis.Get_LogPathName() +"POSPC.LOG";
 
                 string dirname = regis.Get_LogPathName();
                 string filemsg = Filename +" is created.";

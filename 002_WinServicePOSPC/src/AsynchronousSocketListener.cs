@@ -17,6 +17,8 @@ public class StateObject{
   public const int BufferSize = 1024;
   public byte[] buffer = new byte[BufferSize];
   public StringBuilder sb = new StringBuilder();
+  // Keeps the bytes of a UTF-8 character that is split between two reads.
+  public Decoder decoder = Encoding.UTF8.GetDecoder();
 }
 
 public class AsynchronousSocketListener {
@@ -26,6 +28,8 @@ public class AsynchronousSocketListener {
 
   // Thread signal.
   public static ManualResetEvent allDone = new ManualResetEvent(false);
+
+  Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
 
   public AsynchronousSocketListener() {
   }
@@ -42,8 +46,6 @@ public class AsynchronousSocketListener {
     logger.Info("ipsocket.PortNumber : " + port);
     Utility.AddLog("IPAddress:" + ip + " --- Port :" + port);
 
-    Socket listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
-
         try {                    
       listener.Bind(ipsocket);
       listener.Listen(1);
@@ -57,7 +59,12 @@ public class AsynchronousSocketListener {
     }
     catch (Exception e) {
       Utility.AddLog(e.ToString());
+      listener.Close();
     }
+  }
+  // Called by the stop: the accept loop ends and the port is free again.
+  public void StopListening() {
+    listener.Close();
   }
   private void AcceptCallback(IAsyncResult ar){
     // Signal the main thread to continue.
@@ -65,7 +72,12 @@ public class AsynchronousSocketListener {
     
     // Get the socket that handles the client request.
     Socket listener = (Socket) ar.AsyncState;
-    Socket handler = listener.EndAccept(ar);
+    Socket handler;
+    try {
+      handler = listener.EndAccept(ar);
+    } catch (ObjectDisposedException) {
+      return; // the listener was closed by the stop
+    }
 
     // Create the state object.
     StateObject state = new StateObject();
@@ -82,18 +94,24 @@ public class AsynchronousSocketListener {
         Socket handler = state.workSocket;
 
         // Read data from the client socket.
-        int bytesRead = handler.EndReceive(ar);
+        int bytesRead = 0;
+        try {
+            bytesRead = handler.EndReceive(ar);
+        } catch (SocketException e) {
+            Utility.AddLog(e.ToString());
+        }
 
         if (bytesRead > 0) {
             // There  might be more data, so store the data received so far.
 
-            state.sb.Append (Encoding.ASCII.GetString(state.buffer, 0, bytesRead));
+            char[] chars = new char[state.decoder.GetCharCount(state.buffer, 0, bytesRead)];
+            state.sb.Append (chars, 0, state.decoder.GetChars(state.buffer, 0, bytesRead, chars, 0));
             // content may be more then 1 packet
-            // Check for end-of-file tag. If it is not there, read 
+            // Check for the brace that closes the request. If it is not there, read
             // more data.
 
             content = state.sb.ToString();
-            if (content.IndexOf("}") > -1 ) {
+            if (IsWholeRequest(content)) {
 
                 // Read all data.....
                 //Mobile read all data  and call Pos....
@@ -105,11 +123,30 @@ public class AsynchronousSocketListener {
                 // Not all data received. Get more.
                 handler.BeginReceive( state.buffer, 0, StateObject.BufferSize, 0,new AsyncCallback(ReadCallback), state);
             }
+        } else {
+            // The client closed or reset its side before a whole request came.
+            handler.Close();
         }
     }
+    // True once a '}' closes the outermost object; braces inside strings do not count.
+    private static bool IsWholeRequest(string content) {
+        int depth = 0;
+        bool inString = false;
+        for (int i = 0; i < content.Length; i++) {
+            char c = content[i];
+            if (inString) {
+                if (c == '\\') i++;
+                else if (c == '"') inString = false;
+            }
+            else if (c == '"') inString = true;
+            else if (c == '{') depth++;
+            else if (c == '}' && --depth <= 0) return true;
+        }
+        return false;
+    }
     private void Send(Socket handler, String data) {
-        // Convert the string data to byte data using ASCII encoding.
-        byte[] byteData = Encoding.ASCII.GetBytes(data);
+        // Convert the string data to byte data using UTF-8 encoding.
+        byte[] byteData = Encoding.UTF8.GetBytes(data);
         
         // Begin sending the data to the remote device.
         handler.BeginSend(byteData, 0, byteData.Length, 0, new AsyncCallback(SendCallback), handler);

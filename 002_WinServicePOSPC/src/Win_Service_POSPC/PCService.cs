@@ -18,6 +18,7 @@ namespace Win_Service_POSPC
   public class PCService : System.ServiceProcess.ServiceBase
   {
     internal static ServiceHost myServiceHost = null;
+    AsynchronousSocketListener mySocketListener = null;
 
     public PCService() {
 
@@ -57,7 +58,8 @@ namespace Win_Service_POSPC
 
       if(ObjReg.Get_RunningService()==0){
 
-            Thread  listenerThread = new Thread(new ThreadStart( new AsynchronousSocketListener().StartListening));
+            mySocketListener = new AsynchronousSocketListener();
+            Thread  listenerThread = new Thread(new ThreadStart( mySocketListener.StartListening));
             listenerThread.Start();
             return;
 
@@ -78,6 +80,7 @@ namespace Win_Service_POSPC
 
     private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
     {
+      new SimpleLogger(true).Fatal(e.ExceptionObject.ToString());
       string[] startArgs = new string[0];
       base.OnStart(startArgs);
     }
@@ -91,6 +94,12 @@ namespace Win_Service_POSPC
         {
             myServiceHost.Close();
             myServiceHost = null;
+        }
+
+        if (mySocketListener != null)
+        {
+            mySocketListener.StopListening();
+            mySocketListener = null;
         }
         
         string LogPathName=new Registery().Get_LogPathName();
