@@ -40,7 +40,7 @@ public static class Utility
         }
 
 
-        return CallService(objNewRequest , 1 );
+        return CallService(objNewRequest , (short)POS_PC.OP_Type.WIN_SERVICE );
     } 
 
 
