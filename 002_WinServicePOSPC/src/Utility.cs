@@ -107,9 +107,9 @@ public static class Utility
 
 	                try{
 
-	                    objres=objSrv.Sale(Convert.ToString(parameter.PcID).Trim(),
-	                                         Convert.ToString(parameter.Amount).Trim(),
-	                                         Convert.ToString(parameter.PayerId).Trim(),
+	                    objres=objSrv.Sale(parameter.PcID.Trim(),
+	                                         parameter.Amount.Trim(),
+	                                         parameter.PayerId.Trim(),
 	                                         parameter.MerchantMsg,
 	                                         parameter.MerchantadditionalData);
 
@@ -131,10 +131,10 @@ public static class Utility
 	                    
 
 	                try{
-	                    objres=objSrv.Payment(Convert.ToString(parameter.PcID).Trim(),
-	                                             Convert.ToString(parameter.Amount).Trim(),
-	                                             Convert.ToString(parameter.PayerId).Trim(),
-	                                             Convert.ToString(parameter.AccountID).Trim(),
+	                    objres=objSrv.Payment(parameter.PcID.Trim(),
+	                                             parameter.Amount.Trim(),
+	                                             parameter.PayerId.Trim(),
+	                                             parameter.AccountID.Trim(),
 	                                             parameter.MerchantMsg,
 	                                             parameter.MerchantadditionalData);
 	                   }
@@ -191,8 +191,8 @@ public static class Utility
 	                        logger.Error(string.Format("Exception PrintDetail  = {0} ", PrintExp.Message));
                         }
                         
-                        objres=objSrv.MultiPayment( Convert.ToString(parameter.PcID).Trim(),
-	                                                     Convert.ToString(parameter.TotalAmount).Trim(),
+                        objres=objSrv.MultiPayment( parameter.PcID.Trim(),
+	                                                     parameter.TotalAmount.Trim(),
 	                                                     ReqDataSet,
                                                          PrintDetail ,
 	                                                     parameter.MerchantMsg ,
@@ -216,9 +216,9 @@ public static class Utility
 	                   
 
 	                try{
-	                    objres=objSrv.Bill_Payment( Convert.ToString(parameter.PcID).Trim(),
-	                                                 Convert.ToString(parameter.BillID).Trim(),
-	                                                 Convert.ToString(parameter.PayID).Trim(),
+	                    objres=objSrv.Bill_Payment( parameter.PcID.Trim(),
+	                                                 parameter.BillID.Trim(),
+	                                                 parameter.PayID.Trim(),
 	                                                 parameter.MerchantMsg ,
 	                                                 parameter.MerchantadditionalData);
 	                  }
@@ -241,11 +241,11 @@ public static class Utility
 	                    
 
 	                try{
-	                    objres=objSrv.RalnotiaResellerCharge(Convert.ToString(parameter.PcID).Trim(),
+	                    objres=objSrv.RalnotiaResellerCharge(parameter.PcID.Trim(),
 	                                                          "0",
-	                                                         Convert.ToString(parameter.Amount).Trim(),
-	                                                         Convert.ToString(parameter.PayerId).Trim(),
-	                                                         Convert.ToString(parameter.AccountID).Trim(),
+	                                                         parameter.Amount.Trim(),
+	                                                         parameter.PayerId.Trim(),
+	                                                         parameter.AccountID.Trim(),
 	                                                         parameter.MerchantMsg,
 	                                                         parameter.MerchantadditionalData);
 
@@ -270,11 +270,11 @@ public static class Utility
 	                    
 
 	                try{
-	                    objres=objSrv.RalnotiaResellerCharge(Convert.ToString(parameter.PcID).Trim(),
+	                    objres=objSrv.RalnotiaResellerCharge(parameter.PcID.Trim(),
 	                                                          "1",
-	                                                         Convert.ToString(parameter.Amount).Trim(),
-	                                                         Convert.ToString(parameter.PayerId).Trim(),
-	                                                         Convert.ToString(parameter.AccountID).Trim(),
+	                                                         parameter.Amount.Trim(),
+	                                                         parameter.PayerId.Trim(),
+	                                                         parameter.AccountID.Trim(),
 	                                                         parameter.MerchantMsg,
 	                                                         parameter.MerchantadditionalData);
 
@@ -296,9 +296,9 @@ public static class Utility
 	                    
 
 	                try{
-	                    objres=objSrv.RalnotiaCitizenCharge(Convert.ToString(parameter.PcID).Trim(),
-	                                                         Convert.ToString(parameter.Amount).Trim(),
-	                                                         Convert.ToString(parameter.PayerId).Trim(),
+	                    objres=objSrv.RalnotiaCitizenCharge(parameter.PcID.Trim(),
+	                                                         parameter.Amount.Trim(),
+	                                                         parameter.PayerId.Trim(),
 	                                                         parameter.MerchantMsg,
 	                                                         parameter.MerchantadditionalData);
 
@@ -319,8 +319,8 @@ public static class Utility
 	                    
 
 	                    try{
-	                    objres=objSrv.PrintQRCode(Convert.ToString(parameter.PcID).Trim(),
-                                                Convert.ToString(parameter.QRCode).Trim(),
+	                    objres=objSrv.PrintQRCode(parameter.PcID.Trim(),
+                                                parameter.QRCode.Trim(),
 	                                            parameter.MerchantMsg,
 	                                            parameter.MerchantadditionalData);
 
