@@ -78,11 +78,7 @@ namespace CommonCode
         )
         {
             Transaction tranH = new Transaction (this._ConnectionInfo);
-            Result result = new Result ();
-
-            result = tranH.Debits_Goods_And_Service(PcID, Amount, PayerId, MerchantMsg, MerchantadditionalData);
-
-            return result;
+            return tranH.Debits_Goods_And_Service(PcID, Amount, PayerId, MerchantMsg, MerchantadditionalData);
 
 
         }
@@ -96,11 +92,7 @@ namespace CommonCode
         )
         {
             Transaction tranH = new Transaction (this._ConnectionInfo);
-            Result result = new Result ();
-
-            result = tranH.Bill_Payment_Service(PcID, BillID, PayID, MerchantMsg, MerchantadditionalData);
-
-            return result;
+            return tranH.Bill_Payment_Service(PcID, BillID, PayID, MerchantMsg, MerchantadditionalData);
 
 
         }
@@ -115,13 +107,9 @@ namespace CommonCode
         )
         {
             Transaction tranH = new Transaction(this._ConnectionInfo);
-            Result result = new Result();
-
             // Additional data goes before the message here, the reverse of the Sale call. Keep
             // this in step with Transaction.Payment's parameter order.
-            result = tranH.Payment(PcID, Amount, PayerID, AccountID , MerchantadditionalData , MerchantMsg);
-
-            return result;
+            return tranH.Payment(PcID, Amount, PayerID, AccountID , MerchantadditionalData , MerchantMsg);
 
         }
 
@@ -135,12 +123,8 @@ namespace CommonCode
         )
         {
             Transaction tranH = new Transaction(this._ConnectionInfo);
-            Result result = new Result();
-
             // As in Payment, additional data is passed ahead of the message.
-            result = tranH.MultiPayment(PcID, TotalAmount, RequestList, PrintDetail, MerchantadditionalData , MerchantMsg);
-
-            return result;          
+            return tranH.MultiPayment(PcID, TotalAmount, RequestList, PrintDetail, MerchantadditionalData , MerchantMsg);
         }
 
         public Result RalnotiaResellerCharge(
@@ -154,11 +138,7 @@ namespace CommonCode
         )
         {
             Transaction tranH = new Transaction(this._ConnectionInfo);
-            Result result = new Result();
-
-            result = tranH.RalnotiaResellerCharge(PcID,CardType,Amount,PayerID,AccountID,merchantMsg, merchantadditionalData);
-
-            return result;
+            return tranH.RalnotiaResellerCharge(PcID,CardType,Amount,PayerID,AccountID,merchantMsg, merchantadditionalData);
         }
 
         public Result RalnotiaCitizenCharge(
@@ -170,11 +150,7 @@ namespace CommonCode
         )
         {
             Transaction tranH = new Transaction(this._ConnectionInfo);
-            Result result = new Result();
-
-            result = tranH.RalnotiaCitizenCharge(PcID,Amount, PayerID,merchantMsg, merchantadditionalData);
-
-            return result;
+            return tranH.RalnotiaCitizenCharge(PcID,Amount, PayerID,merchantMsg, merchantadditionalData);
         }
 
         public Result PrintQRCode(
@@ -185,11 +161,7 @@ namespace CommonCode
         )
         {
             Transaction tranH = new Transaction(this._ConnectionInfo);
-            Result result = new Result();
-
-            result = tranH.PrintQRCode(PcID, qrCode,merchantMsg, merchantadditionalData);
-
-            return result;
+            return tranH.PrintQRCode(PcID, qrCode,merchantMsg, merchantadditionalData);
         }
     }
 }
