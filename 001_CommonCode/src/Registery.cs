@@ -12,8 +12,8 @@ namespace CommonCode
         private readonly RegistryKey _SoftwareKey;
         private readonly RegistryKey _AppNameKey;
 
-        private readonly RegistryKey _WINSERVICEValue;
-        private readonly RegistryKey _WEBSERVICEValue;
+        private readonly RegistryKey _WINSERVICEKey;
+        private readonly RegistryKey _WEBSERVICEKey;
 
         public Registery()
         {
@@ -26,8 +26,8 @@ namespace CommonCode
             }
             if (_AppNameKey != null)
             {
-                _WINSERVICEValue = _AppNameKey.CreateSubKey("WSERVICE");
-                _WEBSERVICEValue = _AppNameKey.CreateSubKey("WebSERVICE");
+                _WINSERVICEKey = _AppNameKey.CreateSubKey("WSERVICE");
+                _WEBSERVICEKey = _AppNameKey.CreateSubKey("WebSERVICE");
             }
         }
 
@@ -129,7 +129,7 @@ namespace CommonCode
 
         public void Set_WIN_SERVICE_IP(string _value)
         {
-            _WINSERVICEValue.SetValue("IP", _value, RegistryValueKind.String);
+            _WINSERVICEKey.SetValue("IP", _value, RegistryValueKind.String);
         }
         #endregion
 
@@ -137,21 +137,21 @@ namespace CommonCode
 
         public int Get_WIN_SERVICE_PORT()
         {
-            if (_WINSERVICEValue.GetValue("PORT") == null) return 1024;
-            return int.Parse(_WINSERVICEValue.GetValue("PORT").ToString());
+            if (_WINSERVICEKey.GetValue("PORT") == null) return 1024;
+            return int.Parse(_WINSERVICEKey.GetValue("PORT").ToString());
         }
 
         public void Set_WIN_SERVICE_PORT(int _value)
         {
-            _WINSERVICEValue.SetValue("PORT", _value, RegistryValueKind.DWord);
+            _WINSERVICEKey.SetValue("PORT", _value, RegistryValueKind.DWord);
         }
         #endregion
 
-        #region SERVICE_IP
+        #region WEB_SERVICE_IP
 
         public void Set_WEB_SERVICE_IP(string _value)
         {
-            _WEBSERVICEValue.SetValue("IP", _value, RegistryValueKind.String);
+            _WEBSERVICEKey.SetValue("IP", _value, RegistryValueKind.String);
         }
         #endregion
 
@@ -160,13 +160,13 @@ namespace CommonCode
         public int Get_WEB_SERVICE_PORT()
         {
             // A missing value reads as 1024 here, while Init_Registry stores 1028.
-            if (_WEBSERVICEValue.GetValue("PORT") == null) return 1024;
-            return int.Parse(_WEBSERVICEValue.GetValue("PORT").ToString());
+            if (_WEBSERVICEKey.GetValue("PORT") == null) return 1024;
+            return int.Parse(_WEBSERVICEKey.GetValue("PORT").ToString());
         }
 
         public void Set_WEB_SERVICE_PORT(int _value)
         {
-            _WEBSERVICEValue.SetValue("PORT", _value, RegistryValueKind.DWord);
+            _WEBSERVICEKey.SetValue("PORT", _value, RegistryValueKind.DWord);
         }
         #endregion
 
@@ -235,13 +235,13 @@ namespace CommonCode
         public void Init_Registry()
         {
             #region WIN_SERVICE_PORT
-            if (_WINSERVICEValue.GetValue("PORT") == null)
-                _WINSERVICEValue.SetValue("PORT", 1024, RegistryValueKind.DWord);
+            if (_WINSERVICEKey.GetValue("PORT") == null)
+                _WINSERVICEKey.SetValue("PORT", 1024, RegistryValueKind.DWord);
             #endregion
 
             #region WEB_SERVICE_PORT
-            if (_WEBSERVICEValue.GetValue("PORT") == null)
-                _WEBSERVICEValue.SetValue("PORT", 1028, RegistryValueKind.DWord);
+            if (_WEBSERVICEKey.GetValue("PORT") == null)
+                _WEBSERVICEKey.SetValue("PORT", 1028, RegistryValueKind.DWord);
             #endregion            
 
             #region CommunicationType
