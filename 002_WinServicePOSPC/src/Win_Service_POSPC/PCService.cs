@@ -81,8 +81,7 @@ namespace Win_Service_POSPC
     private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
     {
       new SimpleLogger(true).Fatal(e.ExceptionObject.ToString());
-      string[] startArgs = new string[0];
-      base.OnStart(startArgs);
+      base.OnStart(new string[0]);
     }
 
     // This function is called when the server is sent a STOP message.
