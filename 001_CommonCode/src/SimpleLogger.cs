@@ -11,7 +11,6 @@ namespace CommonCode
     public class SimpleLogger
     {
 
-        [Flags]
         enum LogLevel
         {
             TRACE = 0,
